@@ -236,7 +236,7 @@ public sealed class Device
             var text = field.Text ?? "";
             if ((field.InputType & Android.Text.InputTypes.MaskVariation) == Android.Text.InputTypes.TextVariationPassword)
                 text = new string('*', text.Length);
-            screen.AppendLine($"field {++number} ({field.Hint}): {text}{(field.Error is null ? "" : $"  ! {field.Error}")}");
+            screen.AppendLine($"field {++number}{(field.Hint is null ? "" : $" ({field.Hint})")}: {text}{(field.Error is null ? "" : $"  ! {field.Error}")}");
         }
         for (var i = 0; i < dialog.Items.Length; i++) screen.AppendLine($"  {i + 1}. {dialog.Items[i]}");
         screen.AppendLine(string.Join(" ", dialog.Buttons.Select(b => $"[{b.Text}]")));

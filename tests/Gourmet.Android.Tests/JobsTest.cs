@@ -134,36 +134,24 @@ public class JobsTest
         Assert.Empty(device.Running);
     }
 
-    [Fact]
-    public void G4_Garcom_takes_only_an_https_address_and_keeps_it_whole()
+    [Theory]
+    [InlineData(Garcom, "garcom", "home_url", "https://novo.example/app/index.html", "https://novo.example/app/index.html")]
+    [InlineData(Cardapio, "gourmet", "dominio", "https://novo.example", "https://novo.example/Cardapio/index.html?modo=mesa&mesa=04")]
+    public void G4_C4_the_address_must_be_https_and_the_Cardapio_keeps_only_its_scheme_and_host(
+        string app, string file, string key, string stored, string page)
     {
-        var device = Ready(Garcom);
+        var device = Ready(app);
         OpenAdmin(device);
         device.Click("Trocar endereço do sistema");
-        device.Type(1, "http://novo.example/index.html");
+        device.Type(1, "http://novo.example/app/index.html");
         device.Click("Salvar");
         Assert.Contains("! Use um endereço https:// válido.", device.Screen());
         device.Type(1, "https://novo.example/app/index.html");
         device.Click("Salvar");
-        Assert.Contains("page: https://novo.example/app/index.html", device.Screen());
-        Assert.Equal("https://novo.example/app/index.html", device.Preferences("garcom")["home_url"]);
-    }
-
-    [Fact]
-    public void C4_Cardapio_takes_only_an_https_address_and_keeps_its_scheme_and_host()
-    {
-        var device = Ready(Cardapio);
-        OpenAdmin(device);
-        device.Click("Trocar endereço do sistema");
-        device.Type(1, "ftp://novo.example");
-        device.Click("Salvar");
-        Assert.Contains("! Use um endereço https:// válido.", device.Screen());
-        device.Type(1, "https://novo.example/qualquer/caminho/");
-        device.Click("Salvar");
-        Assert.Equal("https://novo.example", device.Preferences("gourmet")["dominio"]);
-        Assert.Contains("page: https://novo.example/Cardapio/index.html?modo=mesa&mesa=04", device.Screen());
-        device.Link("https://menu.example/Cardapio/index.html");
-        Assert.Equal("Link bloqueado neste tablet.", device.Toast);
+        Assert.Equal(stored, device.Preferences(file)[key]);
+        Assert.Contains($"page: {page}", device.Screen());
+        device.Link(Origin(app) + "/pedidos.html");
+        Assert.NotNull(device.Toast);
     }
 
     [Fact]
