@@ -89,7 +89,7 @@ namespace Android.App
         }
     }
 
-    public enum LockTaskMode { None = 0, Locked = 1, Pinned = 2 }
+    public enum LockTaskMode { None = 0, Pinned = 2 }
 
     public sealed class ActivityManager : Java.Lang.Object
     {

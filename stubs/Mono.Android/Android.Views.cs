@@ -50,7 +50,7 @@ namespace Android.Views
         }
     }
 
-    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+    public enum ViewStates { Visible = 0, Gone = 8 }
 
     [Flags]
     public enum GravityFlags { Center = 17 }
@@ -92,7 +92,7 @@ namespace Android.Views
     public enum SoftInput { AdjustResize = 0x10 }
 
     [Flags]
-    public enum StatusBarVisibility { Visible = 0 }
+    public enum StatusBarVisibility { }
 
     [Flags]
     public enum SystemUiFlags
@@ -126,7 +126,7 @@ namespace Android.Widget
         public void SetGravity(GravityFlags gravity) { }
     }
 
-    public enum Orientation { Horizontal = 0, Vertical = 1 }
+    public enum Orientation { Vertical = 1 }
 
     public class TextView(Context context) : View(context)
     {
@@ -142,7 +142,7 @@ namespace Android.Widget
 
     public class EditText(Context context) : TextView(context);
 
-    public enum ToastLength { Short = 0, Long = 1 }
+    public enum ToastLength { Short = 0 }
 
     public sealed class Toast(string text)
     {

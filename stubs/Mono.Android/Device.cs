@@ -106,9 +106,9 @@ public sealed class Device
 
     public void Click(string text)
     {
-        _ = Foreground;
+        var activity = Foreground;
         if (OpenDialog is { } dialog) dialog.Click(text);
-        else (Visible(Top!.Content).OfType<Button>().FirstOrDefault(b => b.Text == text)
+        else (Visible(activity.Content).OfType<Button>().FirstOrDefault(b => b.Text == text)
               ?? throw new ArgumentException($"no button \"{text}\" on the screen")).PerformClick();
     }
 
