@@ -21,6 +21,7 @@ public sealed class Device
 
     private readonly Assembly app;
     private readonly HashSet<string> declared;
+    private readonly Dictionary<string, Type> launcherActivities;
     private readonly Context applicationContext = new();
     private readonly Dictionary<string, Dictionary<string, object?>> preferences = new();
     private readonly List<Activity> running = [];
@@ -36,6 +37,9 @@ public sealed class Device
         XNamespace android = "http://schemas.android.com/apk/res/android";
         declared = XDocument.Load(manifest).Root!.Elements("uses-permission")
             .Select(p => (string)p.Attribute(android + "name")!).ToHashSet();
+        launcherActivities = app.GetTypes()
+            .Where(t => t.GetCustomAttribute<ActivityAttribute>() is { MainLauncher: true })
+            .ToDictionary(t => t.GetCustomAttribute<ActivityAttribute>()!.Label!);
     }
 
     public static Device Current { get; private set; } = null!;
@@ -45,7 +49,7 @@ public sealed class Device
     public string? Toast { get; internal set; }
     public string? PageRequest { get; internal set; }
     public IEnumerable<string> Running => running.Select(Label);
-    public IEnumerable<string> Launcher => LauncherActivities.Keys;
+    public IEnumerable<string> Launcher => launcherActivities.Keys;
     internal HashSet<string> Granted { get; } = [];
 
     private Activity? Top { get; set; }
@@ -53,10 +57,6 @@ public sealed class Device
     private Activity Foreground => Top is { Resumed: true } top ? top : throw new ArgumentException("no app is in the foreground");
     private WebView Page => Visible(Foreground.Content).OfType<WebView>().FirstOrDefault()
         ?? throw new ArgumentException("no page on the screen");
-
-    private Dictionary<string, Type> LauncherActivities => app.GetTypes()
-        .Where(t => t.GetCustomAttribute<ActivityAttribute>() is { MainLauncher: true })
-        .ToDictionary(t => t.GetCustomAttribute<ActivityAttribute>()!.Label!);
 
     public IReadOnlyDictionary<string, object?> Preferences(string name) => PreferencesFile(name);
 
@@ -67,7 +67,7 @@ public sealed class Device
     }
 
     public void Launch(string label) =>
-        Start(LauncherActivities.TryGetValue(label, out var type) ? type : throw new ArgumentException($"no \"{label}\" on the launcher"));
+        Start(launcherActivities.TryGetValue(label, out var type) ? type : throw new ArgumentException($"no \"{label}\" on the launcher"));
 
     // The device restarts: nothing runs and nothing is pinned; then BOOT_COMPLETED reaches the receivers that filter
     // for it, when the manifest asks for it.
