@@ -8,7 +8,7 @@ using Android.StandIn;
 var device = new Device(Assembly.Load("Gourmet.Android"));
 Console.WriteLine($"launcher: {string.Join(" | ", device.Launcher)}");
 Console.WriteLine($"screen: {Device.WidthPixels}x{Device.HeightPixels} pixels, density {Device.Density}");
-Console.WriteLine("commands: launch LABEL, boot, tap X Y, type N TEXT, click TEXT, back, link URL, fail, http CODE, "
+Console.WriteLine("commands: launch LABEL, boot, tap X Y, type N TEXT, click TEXT, back, link URL, resource URL, fail, http CODE, "
     + "mic ORIGIN, wait SECONDS, pause, resume, recreate, screen, quit");
 
 while (Console.ReadLine() is { } line)
@@ -36,6 +36,7 @@ while (Console.ReadLine() is { } line)
             case "click": device.Click(rest); break;
             case "back": device.Back(); break;
             case "link": device.Link(rest); break;
+            case "resource": device.Resource(rest); break;
             case "fail": device.Fail(); break;
             case "http": device.Http(int.Parse(rest)); break;
             case "mic": device.Mic(rest); break;

@@ -1,5 +1,6 @@
 // Stand-in for Android.Webkit and Android.Net.Uri. No page is fetched or drawn: the WebView keeps its address
-// and history, and the device plays the page's own events (a link, a failed load, an HTTP error, a permission request).
+// and history, and the device plays the page's own events (a link, a resource, a failed load, an HTTP error, a permission
+// request).
 using Android.Content;
 using Android.OS;
 using Android.StandIn;
@@ -54,6 +55,12 @@ namespace Android.Webkit
         {
             if (!client.ShouldOverrideUrlLoading(this, new WebResourceRequest(url))) LoadUrl(url);
         }
+
+        // A script or image the page asks for: over plain http from an https page it is mixed content, which the
+        // settings may block.
+        internal void LoadResource(string url) => Device.Current.PageRequest =
+            Url?.StartsWith("https:") == true && url.StartsWith("http:") && Settings.MixedContentMode == MixedContentHandling.NeverAllow
+                ? $"{url} blocked as mixed content" : $"{url} loaded";
 
         internal void FailLoad() => client.OnReceivedError(this, new WebResourceRequest(Url), new WebResourceError());
 

@@ -120,6 +120,7 @@ public sealed class Device
     }
 
     public void Link(string url) => Page.FollowLink(url);
+    public void Resource(string url) => Page.LoadResource(url);
     public void Fail() => Page.FailLoad();
     public void Http(int statusCode) => Page.ReceiveHttpError(statusCode);
     public void Mic(string origin) => Page.AskPermission(origin);
