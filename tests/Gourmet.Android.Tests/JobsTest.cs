@@ -206,7 +206,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom, "Link bloqueado neste aparelho."), InlineData(Cardapio, "Link bloqueado neste tablet.")]
-    public void G5_C5_only_https_links_on_the_systems_host_open(string app, string blocked)
+    public void G5_C5_only_https_links_on_the_systems_host_open_and_no_plain_http_resource(string app, string blocked)
     {
         var device = Ready(app);
         var allowed = Origin(app) + "/pedidos.html";
@@ -216,6 +216,8 @@ public class JobsTest
         Assert.Equal(blocked, device.Toast);
         device.Link(allowed.Replace("https:", "http:"));
         Assert.Contains($"page: {allowed}", device.Screen());
+        device.Resource("http://cdn.example/app.js");
+        Assert.Equal("http://cdn.example/app.js blocked as mixed content", device.PageRequest);
     }
 
     [Theory, InlineData(Garcom, "Sem conexão com o sistema.", "Verifique o Wi-Fi do aparelho."),

@@ -54,7 +54,7 @@ namespace ZenbeRa.Gourmet.Garcom
             web.Settings.DomStorageEnabled = true;
             web.Settings.AllowFileAccess = false;
             web.Settings.AllowContentAccess = false;
-            web.Settings.MixedContentMode = MixedContentHandling.AlwaysAllow;
+            web.Settings.MixedContentMode = MixedContentHandling.NeverAllow;
             web.Settings.MediaPlaybackRequiresUserGesture = false;
             web.Settings.LoadWithOverviewMode = true;
             web.Settings.UseWideViewPort = true;
