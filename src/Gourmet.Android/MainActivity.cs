@@ -149,7 +149,7 @@ public sealed class MainActivity : Activity
 
     private EditText PasswordField(string hint) => new(this) { Hint = hint, InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationPassword };
     private static byte[] HashPassword(string password, byte[] salt) =>
-        Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
+        Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
     private void ConfigureExitPassword()
     {
@@ -166,7 +166,7 @@ public sealed class MainActivity : Activity
         {
             if ((password.Text ?? "").Length < 4) { password.Error = "Use pelo menos 4 caracteres."; return; }
             if (password.Text != confirmation.Text) { confirmation.Error = "As senhas não conferem."; return; }
-            var salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);
+            var salt = RandomNumberGenerator.GetBytes(16);
             preferences.Edit()
                 .PutString("exit_salt", System.Convert.ToBase64String(salt))
                 .PutString("exit_hash", System.Convert.ToBase64String(HashPassword(password.Text!, salt)))
@@ -194,7 +194,7 @@ public sealed class MainActivity : Activity
             if (preferences.GetLong("exit_locked_until", 0) > agora) { password.Error = "Aguarde 30 segundos."; return; }
             byte[] stored = System.Convert.FromBase64String(preferences.GetString("exit_hash", "")!);
             byte[] salt = System.Convert.FromBase64String(preferences.GetString("exit_salt", "")!);
-            if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(stored, HashPassword(password.Text ?? "", salt)))
+            if (!CryptographicOperations.FixedTimeEquals(stored, HashPassword(password.Text ?? "", salt)))
             {
                 int falhas = preferences.GetInt("exit_failures", 0) + 1;
                 preferences.Edit().PutInt("exit_failures", falhas % 5).PutLong("exit_locked_until", falhas >= 5 ? agora + 30 : 0).Commit();
@@ -281,7 +281,7 @@ public sealed class MainActivity : Activity
         errorText.Text = $"Cardápio sem conexão.\n\n{message}\n\nTentando de novo automaticamente…";
         errorPanel.Visibility = ViewStates.Visible;
         handler.RemoveCallbacksAndMessages(null);
-        handler.PostDelayed(new System.Action(OpenHome), 10_000);
+        handler.PostDelayed(OpenHome, 10_000);
     }
 
     // O que não for o endereço do cardápio não abre: sem navegador convidado.
@@ -290,7 +290,7 @@ public sealed class MainActivity : Activity
         if (System.Uri.TryCreate(url, System.UriKind.Absolute, out var uri))
         {
             if (uri.Scheme == "https" && uri.Host.Equals(HostPermitido, System.StringComparison.OrdinalIgnoreCase)) return false;
-            Android.Widget.Toast.MakeText(this, "Link bloqueado neste tablet.", ToastLength.Short)?.Show();
+            Toast.MakeText(this, "Link bloqueado neste tablet.", ToastLength.Short)?.Show();
         }
         return true;
     }

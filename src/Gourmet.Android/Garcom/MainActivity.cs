@@ -153,7 +153,7 @@ namespace ZenbeRa.Gourmet.Garcom
             var confirmation = PasswordField("Confirme a senha");
             layout.AddView(password);
             layout.AddView(confirmation);
-            var dialog = new global::Android.App.AlertDialog.Builder(this)
+            var dialog = new AlertDialog.Builder(this)
                 .SetTitle("Definir senha do administrador")
                 .SetMessage("Ela será pedida para sair do app ou trocar o endereço. É diferente da senha de login do sistema.")
                 .SetView(layout)
@@ -197,7 +197,7 @@ namespace ZenbeRa.Gourmet.Garcom
             }
 
             var password = PasswordField("Senha do administrador");
-            var dialog = new global::Android.App.AlertDialog.Builder(this)
+            var dialog = new AlertDialog.Builder(this)
                 .SetTitle("Administrador")
                 .SetView(password)
                 .SetNegativeButton("Cancelar", (_, _) => { })
@@ -217,7 +217,7 @@ namespace ZenbeRa.Gourmet.Garcom
 
                 var hash = Convert.FromBase64String(preferences.GetString("exit_hash", "")!);
                 var salt = Convert.FromBase64String(preferences.GetString("exit_salt", "")!);
-                if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(hash, HashPassword(password.Text ?? "", salt)))
+                if (!CryptographicOperations.FixedTimeEquals(hash, HashPassword(password.Text ?? "", salt)))
                 {
                     var falhas = preferences.GetInt("exit_failures", 0) + 1;
                     preferences.Edit()!
@@ -245,7 +245,7 @@ namespace ZenbeRa.Gourmet.Garcom
                 quiosqueDesligado ? "Ligar modo quiosque" : "Desligar modo quiosque",
                 "Sair do app"
             };
-            new global::Android.App.AlertDialog.Builder(this)
+            new AlertDialog.Builder(this)
                 .SetTitle("Administrador")
                 .SetItems(opcoes, (_, e) =>
                 {
@@ -284,7 +284,7 @@ namespace ZenbeRa.Gourmet.Garcom
         private void TrocarEndereco()
         {
             var campo = new EditText(this) { Text = HomeUrl, InputType = InputTypes.ClassText | InputTypes.TextVariationUri };
-            var dialog = new global::Android.App.AlertDialog.Builder(this)
+            var dialog = new AlertDialog.Builder(this)
                 .SetTitle("Endereço do sistema")
                 .SetMessage("Ex.: https://sistema.example/index.html")
                 .SetView(campo)
