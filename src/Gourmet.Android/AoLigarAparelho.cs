@@ -4,7 +4,7 @@ using Android.Content;
 namespace ZenbeRa.Gourmet;
 
 [BroadcastReceiver(Enabled = true, Exported = true)]
-[IntentFilter(["android.intent.action.BOOT_COMPLETED"])]
+[IntentFilter([Intent.ActionBootCompleted])]
 public sealed class AoLigarAparelho : BroadcastReceiver
 {
     public override void OnReceive(Context? context, Intent? intent)

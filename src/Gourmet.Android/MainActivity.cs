@@ -65,7 +65,7 @@ public sealed class MainActivity : Activity
         CookieManager.Instance?.SetAcceptCookie(true);
         web.SetWebViewClient(new CardapioClient(this));
         web.SetWebChromeClient(new CardapioChrome(this));
-        root.AddView(web, new FrameLayout.LayoutParams(-1, -1));
+        root.AddView(web, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
 
         errorPanel = new LinearLayout(this) { Orientation = Orientation.Vertical }; // página de erro, mesmo estilo.
         errorPanel.Visibility = ViewStates.Gone;
@@ -77,7 +77,7 @@ public sealed class MainActivity : Activity
         var retry = new Button(this) { Text = "Tentar agora" };
         retry.Click += (_, _) => OpenHome();
         errorPanel.AddView(retry);
-        root.AddView(errorPanel, new FrameLayout.LayoutParams(-1, -1));
+        root.AddView(errorPanel, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
         SetContentView(root);
         PedirMicrofone();
 

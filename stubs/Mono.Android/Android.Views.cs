@@ -31,9 +31,9 @@ namespace Android.Views
     {
         internal List<View> Children { get; } = [];
 
-        public void AddView(View child) => AddView(child, new LayoutParams(-2, -2));
+        public void AddView(View child, LayoutParams layoutParams) => AddView(child);
 
-        public void AddView(View child, LayoutParams layoutParams)
+        public void AddView(View child)
         {
             Children.Add(child);
             child.Parent = this;
@@ -46,6 +46,8 @@ namespace Android.Views
 
         public class LayoutParams
         {
+            public const int MatchParent = -1;
+
             public LayoutParams(int width, int height) { }
         }
     }

@@ -63,7 +63,7 @@ namespace ZenbeRa.Gourmet.Garcom
             CookieManager.Instance?.SetAcceptCookie(true);
             web.SetWebViewClient(new GarcomClient(this));
             web.SetWebChromeClient(new GarcomChrome(this));
-            root.AddView(web, new FrameLayout.LayoutParams(-1, -1));
+            root.AddView(web, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
 
             errorPanel = new LinearLayout(this) { Orientation = Orientation.Vertical };
             errorPanel.Visibility = ViewStates.Gone;
@@ -75,7 +75,7 @@ namespace ZenbeRa.Gourmet.Garcom
             Button retry = new(this) { Text = "Tentar agora" };
             retry.Click += (_, _) => OpenHome();
             errorPanel.AddView(retry);
-            root.AddView(errorPanel, new FrameLayout.LayoutParams(-1, -1));
+            root.AddView(errorPanel, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
 
             SetContentView(root);
             if (OperatingSystem.IsAndroidVersionAtLeast(23) &&
