@@ -233,18 +233,18 @@ public sealed class MainActivity : Activity
     private void TrocarMesa(bool obrigatorio)
     {
         var campo = new EditText(this) { Text = Mesa, Hint = "Ex.: 04", InputType = Android.Text.InputTypes.ClassNumber };
-        var dialog = new AlertDialog.Builder(this).SetTitle("Mesa deste tablet")
+        var builder = new AlertDialog.Builder(this).SetTitle("Mesa deste tablet")
             .SetMessage("O cardápio abre nesta mesa e os pedidos vão para ela.").SetView(campo).SetCancelable(!obrigatorio)
             .SetPositiveButton("Salvar", (_, _) => { });
-        if (!obrigatorio) dialog.SetNegativeButton("Cancelar", (_, _) => { });
-        var instance = dialog.Create()!;
-        instance.Show();
-        instance.GetButton((int)DialogButtonType.Positive)!.Click += (_, _) =>
+        if (!obrigatorio) builder.SetNegativeButton("Cancelar", (_, _) => { });
+        var dialog = builder.Create()!;
+        dialog.Show();
+        dialog.GetButton((int)DialogButtonType.Positive)!.Click += (_, _) =>
         {
             var numero = (campo.Text ?? "").Trim();
             if (numero.Length == 0 || !numero.All(char.IsDigit)) { campo.Error = "Informe o número da mesa."; return; }
             preferences.Edit().PutString("mesa", numero.Length == 1 ? "0" + numero : numero).Commit();
-            instance.Dismiss();
+            dialog.Dismiss();
             OpenHome();
             FixarNaTela();
         };
