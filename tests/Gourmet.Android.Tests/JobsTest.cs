@@ -48,7 +48,7 @@ public class JobsTest
     }
 
     [Fact]
-    public void G1_Garcom_opens_the_system_page_full_screen_and_asks_for_the_microphone()
+    public void Garcom_opens_the_system_page_full_screen_and_asks_for_the_microphone()
     {
         var device = NewDevice();
         device.Launch(Garcom);
@@ -58,7 +58,7 @@ public class JobsTest
     }
 
     [Fact]
-    public void G2_first_use_checks_the_password_stores_only_its_hash_and_pins()
+    public void First_use_checks_the_password_stores_only_its_hash_and_pins()
     {
         var device = NewDevice();
         device.Launch(Garcom);
@@ -85,7 +85,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom), InlineData(Cardapio)]
-    public void G3_C3_five_quick_corner_taps_ask_the_password_and_five_wrong_ones_lock_it(string app)
+    public void Five_quick_corner_taps_ask_the_password_and_five_wrong_ones_lock_it(string app)
     {
         var device = Ready(app);
         TapCorner(device, 4);
@@ -111,7 +111,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom), InlineData(Cardapio)]
-    public void G4_C4_admin_menu_reloads_turns_the_kiosk_off_and_on_and_leaves(string app)
+    public void Admin_menu_reloads_turns_the_kiosk_off_and_on_and_leaves(string app)
     {
         var device = Ready(app);
         device.Link(Origin(app) + "/pedidos.html");
@@ -137,7 +137,7 @@ public class JobsTest
     [Theory]
     [InlineData(Garcom, "garcom", "home_url", "https://novo.example/app/index.html", "https://novo.example/app/index.html")]
     [InlineData(Cardapio, "gourmet", "dominio", "https://novo.example", "https://novo.example/Cardapio/index.html?modo=mesa&mesa=04")]
-    public void G4_C4_the_address_must_be_https_and_the_Cardapio_keeps_only_its_scheme_and_host(
+    public void The_address_must_be_https_and_the_Cardapio_keeps_only_its_scheme_and_host(
         string app, string file, string key, string stored, string page)
     {
         var device = Ready(app);
@@ -155,7 +155,7 @@ public class JobsTest
     }
 
     [Fact]
-    public void C1_Cardapio_asks_the_password_then_the_table_then_opens_its_menu_pinned()
+    public void Cardapio_asks_the_password_then_the_table_then_opens_its_menu_pinned()
     {
         var device = NewDevice();
         device.Launch(Cardapio);
@@ -176,7 +176,7 @@ public class JobsTest
     }
 
     [Fact]
-    public void C2_the_table_number_takes_digits_only_pads_one_and_can_be_changed_from_the_menu()
+    public void The_table_number_takes_digits_only_pads_one_and_can_be_changed_from_the_menu()
     {
         var device = NewDevice();
         device.Launch(Cardapio);
@@ -206,7 +206,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom, "Link bloqueado neste aparelho."), InlineData(Cardapio, "Link bloqueado neste tablet.")]
-    public void G5_C5_only_https_links_on_the_systems_host_open_and_no_plain_http_resource(string app, string blocked)
+    public void Only_https_links_on_the_systems_host_open_and_no_plain_http_resource(string app, string blocked)
     {
         var device = Ready(app);
         var allowed = Origin(app) + "/pedidos.html";
@@ -222,7 +222,7 @@ public class JobsTest
 
     [Theory, InlineData(Garcom, "Sem conexão com o sistema.", "Verifique o Wi-Fi do aparelho."),
      InlineData(Cardapio, "Cardápio sem conexão.", "Verifique o Wi-Fi do tablet.")]
-    public void G6_C6_without_connection_the_error_panel_retries_by_itself_or_at_once(string app, string title, string reason)
+    public void Without_connection_the_error_panel_retries_by_itself_or_at_once(string app, string title, string reason)
     {
         var device = Ready(app);
         device.Link(Origin(app) + "/pedidos.html");
@@ -245,7 +245,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom), InlineData(Cardapio)]
-    public void G7_C7_only_the_systems_own_origin_gets_the_microphone_and_nothing_else(string app)
+    public void Only_the_systems_own_origin_gets_the_microphone_and_nothing_else(string app)
     {
         var device = Ready(app);
         device.Mic(Origin(app));
@@ -255,7 +255,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom), InlineData(Cardapio)]
-    public void G8_C8_back_goes_back_in_the_page_but_not_on_the_error_panel(string app)
+    public void Back_goes_back_in_the_page_but_not_on_the_error_panel(string app)
     {
         var device = Ready(app);
         var page = Origin(app) + "/pedidos.html";
@@ -270,7 +270,7 @@ public class JobsTest
     }
 
     [Theory, InlineData(Garcom), InlineData(Cardapio)]
-    public void G9_C9_recreate_keeps_the_page_and_opening_again_pins_again(string app)
+    public void Recreate_keeps_the_page_and_opening_again_pins_again(string app)
     {
         var device = Ready(app);
         var page = Origin(app) + "/pedidos.html";
@@ -288,7 +288,7 @@ public class JobsTest
     }
 
     [Fact]
-    public void B1_a_boot_opens_both_apps()
+    public void A_boot_opens_both_apps()
     {
         var device = Ready(Garcom);
         device.Boot();
